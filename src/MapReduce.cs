@@ -21,12 +21,18 @@ namespace System.Threading.Tasks
                 // this overload the map delegates run one at a time and need no thread safety of
                 // their own.
                 Monitor.Enter(this);
-                var mapresult = UserDefinedMap(item);
-                // Growing Capacity to Count plus the new item count lets AddRange copy without
-                // further resizing; the result is enumerated once here and again by AddRange.
-                TupleCollection2.Capacity = TupleCollection2.Count + mapresult.Count();
-                TupleCollection2.AddRange(mapresult);
-                Monitor.Exit(this);
+                try
+                {
+                    var mapresult = UserDefinedMap(item);
+                    // Growing Capacity to Count plus the new item count lets AddRange copy without
+                    // further resizing; the result is enumerated once here and again by AddRange.
+                    TupleCollection2.Capacity = TupleCollection2.Count + mapresult.Count();
+                    TupleCollection2.AddRange(mapresult);
+                }
+                finally
+                {
+                    Monitor.Exit(this);
+                }
             });
             TupleCollection = TupleCollection2;
         }

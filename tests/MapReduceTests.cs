@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -16,6 +17,22 @@ public class MapReduceTests
     {
         Job.Map(item => new[] { Tuple.Create(item.Item2, item.Item1), Tuple.Create(item.Item2 + "!", 0) }, out IEnumerable<Tuple<string, int>> result);
         Assert.Equal(new[] { Tuple.Create("a", 1), Tuple.Create("a!", 0), Tuple.Create("b", 2), Tuple.Create("b!", 0) }, Sorted(result));
+    }
+
+    [Fact]
+    public async Task MapPassesOnTheUserMapsExceptionWithoutHanging()
+    {
+        var job = new MapReduce<int, string>(Enumerable.Range(0, 200).Select(i => Tuple.Create(i, "a")).ToArray());
+        int firstThread = 0;
+        var run = Task.Run(() => job.Map(item =>
+        {
+            Thread.Sleep(10);
+            if (firstThread == 0) firstThread = Environment.CurrentManagedThreadId;
+            if (firstThread != Environment.CurrentManagedThreadId) throw new InvalidOperationException();
+            return new Tuple<string, int>[0];
+        }, out _));
+        Assert.Same(run, await Task.WhenAny(run, Task.Delay(10000)));
+        await Assert.ThrowsAsync<AggregateException>(() => run);
     }
 
     [Fact]

@@ -55,10 +55,9 @@ namespace System.Threading.Tasks
                         i--;
                     }
                 }
-                var mapresult2 = mapresult;
                 Monitor.Enter(this);
-                TupleCollection2.Capacity = TupleCollection2.Count + mapresult2.Count();
-                TupleCollection2.AddRange(mapresult2);
+                TupleCollection2.Capacity = TupleCollection2.Count + mapresult.Count();
+                TupleCollection2.AddRange(mapresult);
                 Monitor.Exit(this);
             });
             TupleCollection = TupleCollection2;

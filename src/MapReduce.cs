@@ -64,41 +64,41 @@ namespace System.Threading.Tasks
         }
         public IEnumerable<Tuple<KEY2, VALUE2>> Reduce<KEY2, VALUE2>(IEnumerable<Tuple<KEY2, VALUE2>> input, Func<KEY2, VALUE2[], VALUE2> mapfunction, Func<IEnumerable<Tuple<KEY2,VALUE2>>, Dictionary<KEY2,VALUE2[]>> group = null)
         {
-            Dictionary<KEY2, VALUE2[]> tuple;
+            Dictionary<KEY2, VALUE2[]> groups;
             // Grouping keeps values in input order within a key; each repeat key copies its whole
             // array, so n values for one key cost about n squared copies.
             if (group == null)
             {
-                tuple = new Dictionary<KEY2, VALUE2[]>(); 
+                groups = new Dictionary<KEY2, VALUE2[]>(); 
                 foreach (var item in input)
                 {
-                    if (tuple.ContainsKey(item.Item1))
+                    if (groups.ContainsKey(item.Item1))
                     {
-                        List<VALUE2> collection = new List<VALUE2>(tuple[item.Item1]);
+                        List<VALUE2> collection = new List<VALUE2>(groups[item.Item1]);
                         collection.Add(item.Item2);
-                        tuple[item.Item1] = collection.ToArray();
+                        groups[item.Item1] = collection.ToArray();
                     }
                     else
                     {
-                        tuple.Add(item.Item1, new VALUE2[] { item.Item2 });
+                        groups.Add(item.Item1, new VALUE2[] { item.Item2 });
                     }
                 }
             }
             else
             {
-                tuple = group(input);
+                groups = group(input);
             }
-            var temp = new List<Tuple<KEY2, VALUE2>>();
+            var reduced = new List<Tuple<KEY2, VALUE2>>();
             // Output order follows task completion, not key order, and each key yields exactly one
             // tuple.
-            Parallel.ForEach(tuple, item =>
+            Parallel.ForEach(groups, item =>
             {
                 var reduce=mapfunction(item.Key, item.Value);
                 Monitor.Enter(this);
-                temp.Add(new Tuple<KEY2, VALUE2>(item.Key, reduce));
+                reduced.Add(new Tuple<KEY2, VALUE2>(item.Key, reduce));
                 Monitor.Exit(this);
             });
-            return temp;
+            return reduced;
         }
     }
 }
